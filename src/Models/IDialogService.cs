@@ -1,0 +1,9 @@
+namespace Telrovik.Models
+{
+    public interface IDialogService
+    {
+        string FilePath { get; set; }
+
+        bool OpenFileDialog();
+    }
+}

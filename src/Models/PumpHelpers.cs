@@ -1,0 +1,22 @@
+using Prism.Mvvm;
+
+namespace Telrovik.Models
+{
+    public enum PumpStatus
+    {
+        IDLE,
+        SANCTION,
+        ISSUE,
+        COMPLITE,
+        ALARM,
+    }
+
+    public enum EuMode
+    {
+        Off,
+        Separated,
+        CombineA,
+        CombineB
+    }
+
+}
