@@ -41,7 +41,7 @@ namespace Telrovik.Models
             Parameter.DeserializeParameters(File.ReadAllText("params.json")).Where(a => a.Tab != null && !a.IsHidden).ToList().ForEach(a => AdjustParamList.Add(a));
         }
 
-        public async Task<(bool success, string error, int volume)> ReadParameters(ObservableCollection<Parameter> list, string port, int address)
+        public async Task<(bool Success, string Error, int DeliveredQuantity)> ReadParameters(ObservableCollection<Parameter> list, string port, int address)
         {
             var coef = 10;
             try
@@ -113,7 +113,7 @@ namespace Telrovik.Models
             return list.Where(b => b.Value.IsModified && b.Value.WarningPresent() != null).Select(a => a.Value.WarningPresent()).ToList();
         }
 
-        public async Task<(bool success, string error)> WriteParameters(ObservableCollection<Parameter> list, string port, int address, string password)
+        public async Task<(bool Success, string Error)> WriteParameters(ObservableCollection<Parameter> list, string port, int address, string password)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -158,7 +158,7 @@ namespace Telrovik.Models
         /// pipe_index picks the parameter set: null uses 101/150/162, 0 uses 194/196/186, and any
         /// other value uses 195/197/187.
         /// </summary>
-        public async Task<(bool success, string error)> ApplyNewAdjustRatio(string port, int address, string password, int volume, int? pipe_index)
+        public async Task<(bool Success, string Error)> ApplyNewAdjustRatio(string port, int address, string password, int volume, int? pipe_index)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -223,7 +223,7 @@ namespace Telrovik.Models
                 return (false, e.Message);
             }
         }
-        public async Task<(bool success, string error, DateTime time)> GetDateTime(string port, int address)
+        public async Task<(bool success, string error, DateTime dt)> GetDateTime(string port, int address)
         {
             try
             {
@@ -253,7 +253,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> CorrectDateTime(string port, int address, string password)
+        public async Task<(bool Success, string Error)> CorrectDateTime(string port, int address, string password)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -278,7 +278,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> BroadcastShowID(string port, bool state)
+        public async Task<(bool Success, string Error)> BroadcastShowID(string port, bool state)
         {
             try
             {
@@ -296,7 +296,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> BroadcastTestDisplay(string port, bool state)
+        public async Task<(bool Success, string Error)> BroadcastTestDisplay(string port, bool state)
         {
             try
             {
@@ -312,7 +312,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> BroadcastShowTotals(string port, bool state)
+        public async Task<(bool Success, string Error)> BroadcastShowTotals(string port, bool state)
         {
             try
             {
@@ -328,7 +328,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> BroadcastBacklLight(string port, bool state)
+        public async Task<(bool Success, string Error)> BroadcastBacklLight(string port, bool state)
         {
             try
             {
@@ -344,7 +344,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> BroadcastEnableBMU(string port, bool state)
+        public async Task<(bool Success, string Error)> BroadcastEnableBMU(string port, bool state)
         {
             try
             {
@@ -360,7 +360,7 @@ namespace Telrovik.Models
             }
         }
 
-        public (bool success, string error, decimal value) ValidateTotal(string newtotal)
+        public (bool success, string error, decimal total) ValidateTotal(string newtotal)
         {
             if (string.IsNullOrEmpty(newtotal))
                 return (false, "Новое значение счётчика не указано.", 0);
@@ -370,19 +370,14 @@ namespace Telrovik.Models
                 // A comma is accepted as the decimal separator; for example "12,5" parses as 12.5.
                 if (!decimal.TryParse(newtotal.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     return (false, "Значение \"" + newtotal + "\" не является числом.", 0);
-                else
-                    if (value > 999999.99m || value <= 0)
+                // Rounding comes before the range check, so 0.001 rounds to 0 and is refused.
+                value = Math.Round(value, 2);
+                if (value > 999999.99m || value <= 0)
                     return (false, "Значение \"" + newtotal + "\" должно быть в диапазоне от 0.01 до 999999.99", 0);
-                else
-                {
-                    // Rounding happens after the range check, so 0.001 passes the check and then
-                    // rounds to 0.
-                    value = Math.Round(value, 2);
-                    return (true, null, value);
-                }
+                return (true, null, value);
             }
         }
-        public async Task<(bool success, string error)> WriteTotal(string port, int address, decimal value)
+        public async Task<(bool Success, string Error)> WriteTotal(string port, int address, decimal value)
         {
             try
             {
@@ -402,7 +397,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error, string chip)> GetChipID(string port, int address)
+        public async Task<(bool Success, string Error, string ChipID)> GetChipID(string port, int address)
         {
             try
             {
@@ -416,7 +411,7 @@ namespace Telrovik.Models
                 return (false, e.Message, null);
             }
         }
-        public async Task<(bool success, string error, int id)> UnicastReadID(string port)
+        public async Task<(bool Success, string Error, int ID)> UnicastReadID(string port)
         {
             try
             {
@@ -434,7 +429,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error, int address)> UnicastReadAddressByID(string port, int device_id, int channel_idx)
+        public async Task<(bool Success, string Error, int Value)> UnicastReadAddressByID(string port, int device_id, int channel_idx)
         {
             try
             {
@@ -452,7 +447,7 @@ namespace Telrovik.Models
             }
         }
 
-        public async Task<(bool success, string error)> UnicastWriteAddressByID(string port, int device_id, int channel_idx, int address, int mode)
+        public async Task<(bool Success, string Error)> UnicastWriteAddressByID(string port, int device_id, int channel_idx, int address, int mode)
         {
             try
             {
@@ -519,7 +514,7 @@ namespace Telrovik.Models
             return (true, null);
         }
 
-        public async Task<(bool success, string error, DeviceConfiguration configuration)> ReadConfigration(string port)
+        public async Task<(bool success, string error, DeviceConfiguration conf)> ReadConfigration(string port)
         {
             try
             {

@@ -67,7 +67,7 @@ namespace Telrovik.Models
         /// Parameters are read in order. The first exception stops the loop and returns the values
         /// read so far with the error text. A null value comes back as an entry that is not Valid.
         /// </summary>
-        public async Task<GetParametersResult> GetParameters(int address, int[] numbers)
+        public async Task<GetParametersResult> GetParameters(int address, params int[] numbers)
         {
             using var proxy = new AztAsync(ComString, "");
             GetParametersResult result = new GetParametersResult { Params = new List<ParameterValue>() };
@@ -132,7 +132,7 @@ namespace Telrovik.Models
             return await Task.Run(() => proxy.ReadID());
         }
 
-        public async Task<(int? id, int? port)> ReadAddressByID(int id, int idx)
+        public async Task<(int? address, int? mode)> ReadAddressByID(int id, int idx)
         {
             using var proxy = new AztAsync(ComString, "");
             return await Task.Run(() => proxy.ReadAddressByID(id , idx));

@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 using System.Collections.Generic;
-using Telrovik.Models.Pump.AztAsync;
+using static Telrovik.Models.Pump.AztAsync;
 using System.Windows.Media;
 
 namespace Telrovik.ViewModels

@@ -2,7 +2,7 @@ using Telrovik.Models;
 using Telrovik.Models.Parameters;
 using Telrovik.Models.Downloader;
 using Telrovik.Resources.Controls;
-using Telrovik.Models.Pump.AztAsync;
+using static Telrovik.Models.Pump.AztAsync;
 using Newtonsoft.Json;
 using Prism.Commands;
 using Prism.Mvvm;

@@ -10,7 +10,7 @@ namespace Telrovik.Models.Events
         /// Errors are returned as a message instead of being thrown; a count of zero or null gives
         /// "no events".
         /// </summary>
-        public async Task<(bool Ok, string Err, List<AztAsync.AztEvent>)> ReadAllEvents(string port, int address)
+        public async Task<(bool Success, string Error, List<AztAsync.AztEvent> Events)> ReadAllEvents(string port, int address)
         {
             try
             {
