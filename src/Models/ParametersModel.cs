@@ -263,13 +263,15 @@ namespace Telrovik.Models
                     throw new Exception(ComPortNotSelected);
 
                 var now_ = DateTime.Now;
-                // This is the reverse of GetDateTime's encoding; seconds are dropped, and the
-                // write results are not checked.
+                // This is the reverse of GetDateTime's encoding; seconds are dropped, and a refused
+                // write is reported as WriteParameters reports it.
                 var date = (now_.Year - 2000) * 10000 + now_.Month * 100 + now_.Day;
                 var time = now_.Hour * 100 + now_.Minute;
 
-                await new PumpService(port).WriteParameter(address, 98, date, password);
-                await new PumpService(port).WriteParameter(address, 99, time, password);
+                if (!await new PumpService(port).WriteParameter(address, 98, date, password))
+                    return (false, string.Format("Ошибка установки параметра №{0} значением {1}", 98, date));
+                if (!await new PumpService(port).WriteParameter(address, 99, time, password))
+                    return (false, string.Format("Ошибка установки параметра №{0} значением {1}", 99, time));
                 return (true, null);
             }
             catch (Exception e)
