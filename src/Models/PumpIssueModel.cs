@@ -174,12 +174,12 @@ namespace Telrovik.Models
                     }
                     _status.LinkStatus = true;
                     _status.Error = null;
+                    errorCount = 0;
                 }
                 catch (Exception ex)
                 {
-                    // After five consecutive failures the link is marked down. The count never
-                    // resets, so later failures do not raise it again, and a success sets
-                    // LinkStatus back to true.
+                    // After five consecutive failures the link is marked down. A success resets
+                    // the count and sets LinkStatus back to true.
                     _status.Error = ex.Message;
                     if (errorCount < 5)
                     {

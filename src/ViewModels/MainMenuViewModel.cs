@@ -686,7 +686,7 @@ namespace Telrovik.ViewModels
                     Messagebox.Show("Обновление ПО", "Ошибка открытия COM порта", MessageBoxButton.OK, Messagebox.MessageType.Error);
                     return;
                 }
-                if (DownloadingFileName != "")
+                if (!string.IsNullOrEmpty(DownloadingFileName))
                 {
                     try
                     {
