@@ -26,5 +26,15 @@ namespace Telrovik
         }
 
         private void WindowMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => DragMove();
+
+        /// <summary>
+        /// Only the tab control's own selection counts: the ComboBoxes and grids inside it raise
+        /// the same routed event.
+        /// </summary>
+        private void MainNavSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == main_nav)
+                ((MainMenuViewModel)DataContext).SelectionChangedCommand.Execute();
+        }
     }
 }

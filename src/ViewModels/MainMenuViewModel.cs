@@ -366,10 +366,8 @@ namespace Telrovik.ViewModels
                     }
                 var result = await ParameterModel.WriteParameters(ParameterModel.AdjustParamList,
                      SelectedPort, SelectedDeviceAddress, Password);
-                // This sets WriteParamButtonEnable and leaves WriteAdjustParamButtonEnable as it
-                // is.
                 if (result.Success)
-                     WriteParamButtonEnable = true;
+                     WriteAdjustParamButtonEnable = true;
                 else Messagebox.Show("Запись юстировочных параметров", result.Error, MessageBoxButton.OK, Messagebox.MessageType.Error);
                 AllButtonEnable = true;
             });
