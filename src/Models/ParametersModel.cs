@@ -71,12 +71,15 @@ namespace Telrovik.Models
                                 if (extended_access && adjustment_coefficient_param_numbers.Contains(res.Number))
                                 {
                                     var wv = (StringValue)list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number)?.Value;
-                                    // This mutates the shared Value object, so each read divides
-                                    // Mul again; a second read on the same list applies the
-                                    // division twice.
+                                    // Mul is divided for this Set only and then restored, so a
+                                    // second read on the same list shows the same value.
+                                    var mul = wv.Mul;
                                     wv.Mul = wv.Mul / coef;
+                                    wv.Set(res.Value.Value);
+                                    wv.Mul = mul;
                                 }
-                                list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number)?.Value.Set(res.Value.Value);
+                                else
+                                    list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number)?.Value.Set(res.Value.Value);
                             }    
                             else
                                 list.Remove(list.FirstOrDefault(a => a.DeviceParameterNumber == res.Number));

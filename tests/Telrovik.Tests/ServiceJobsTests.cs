@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Telrovik.Models;
 using Telrovik.Models.Parameters;
 using Telrovik.Stubs;
+using Telrovik.ViewModels;
 using Xunit;
 
 namespace Telrovik.Tests
@@ -33,15 +35,22 @@ namespace Telrovik.Tests
         {
             device.Parameters[34] = 7;
             device.Parameters[101] = 1234;
+            device.Parameters[36] = 9;
             device.LastDose = 250;
             var ratio = new StringValue { Mul = 0.01m, Format = "0.000" };
-            var list = new ObservableCollection<Parameter> { Param(34, new IntValue()), Param(101, ratio), Param(35, new IntValue()) };
+            var select = new SelectValue { Options = new List<SelectValue.Option> { new SelectValue.Option { Value = 4, Warning = "!" } } };
+            var list = new ObservableCollection<Parameter> { Param(34, new IntValue()), Param(101, ratio), Param(35, new IntValue()), Param(36, select) };
 
             var result = await model.ReadParameters(list, device.PortName, 1);
 
             Assert.Equal((true, null, 250), result);
-            Assert.Equal(new[] { 34, 101 }, list.Select(p => p.DeviceParameterNumber));
+            Assert.Equal(new[] { 34, 101, 36 }, list.Select(p => p.DeviceParameterNumber));
             Assert.Equal(7, list[0].Value.Get());
+            Assert.Equal(1.234m.ToString("0.000"), ratio.Value);
+            // An unlisted device value reads back as it came, with no warning.
+            Assert.Equal((9, null), (select.Get(), select.WarningPresent()));
+
+            await model.ReadParameters(list, device.PortName, 1);
             Assert.Equal(1.234m.ToString("0.000"), ratio.Value);
         }
 

@@ -218,9 +218,9 @@ namespace Telrovik.Models.Parameters
 
         public override void Set(int val)
         {
-            // An unlisted device value leaves the selection null, and Get and WarningPresent then
-            // throw NullReferenceException.
-            _value = _prevValue = Options.Where(a => a.Value == val).FirstOrDefault();
+            // An unlisted device value is kept as an option of its own, outside the list, so Get
+            // returns it as it came and WarningPresent gives no warning.
+            _value = _prevValue = Options.Where(a => a.Value == val).FirstOrDefault() ?? new Option { Value = val };
             IsModified = false;
             CheckPassed = false;
         }
