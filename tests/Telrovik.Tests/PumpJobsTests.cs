@@ -71,6 +71,15 @@ namespace Telrovik.Tests
                 device.Silent = silent;
                 await Until(() => pump.GetStatus().LinkStatus == !silent);
             }
+            // A refused fill or total request is a failure too.
+            device.Silent = false;
+            foreach (var refused in "56")
+            {
+                device.Refuses = default;
+                await Until(() => pump.GetStatus().LinkStatus);
+                device.Refuses = refused;
+                await Until(() => !pump.GetStatus().LinkStatus);
+            }
             pump.StopPoll();
             await Task.Delay(1200);
         }

@@ -96,6 +96,9 @@ namespace Telrovik.Tests
             var result = await model.ApplyNewAdjustRatio(device.PortName, 1, "123456", 1200, null);
             Assert.Equal((false, "Расчётный коэффициент не в границах допустимых значений (0.9<x<1.1)"), result);
             Assert.False(device.Parameters.ContainsKey(162));
+
+            device.Refuses = 'X';
+            Assert.Equal((false, "Ошибка в определении последней отпущенной дозы"), await model.ApplyNewAdjustRatio(device.PortName, 1, "123456", 1020, null));
         }
 
         [Fact]

@@ -299,7 +299,8 @@ namespace Telrovik.Models.Pump
             buf[0] = (byte)'5'; //full transaction request
 
             var len = MakeAztPacket(address, buf, 1);
-            if (SendReceive(len, out len))
+            // A one-byte reply is a bare control code, not transaction data.
+            if (SendReceive(len, out len) && len > 1)
             {
                 var aztr = new AztTransactionInfo();
 
@@ -324,7 +325,8 @@ namespace Telrovik.Models.Pump
             buf[0] = (byte)'6';		//query totalizer command
 
             var len = MakeAztPacket(address, buf, 1);
-            if (SendReceive(len, out len))
+            // A one-byte reply is a bare control code, not a total.
+            if (SendReceive(len, out len) && len > 1)
             {
                 // cnt counts the first 0x03 of the end mark as well, so one is subtracted to get
                 // the data length.
@@ -622,7 +624,10 @@ namespace Telrovik.Models.Pump
             var len = MakeAztPacket(address, buf, 1);
             if (SendReceive(len, out len))
             {
-                // The first 6 reply digits are returned as is.
+                // A one-byte reply is a bare control code and gives no dose; otherwise the first
+                // 6 reply digits are returned as is.
+                if (len == 1)
+                    return null;
                 var addr = (int)AztHelper.AztParse(rbuf, 0, 6);
 
                 return addr;
