@@ -39,7 +39,6 @@ namespace Telrovik.Models
         {
             int errorCount = 0;
             _status.LinkStatus = true;
-            isRunning = true;
 
             // One proxy is held for the whole poll, so the port stays open while polling.
             AztAsync proxy = new AztAsync(ComString, "");
@@ -140,6 +139,12 @@ namespace Telrovik.Models
                                     _stopRequest = false;
                                     _status.Status = PumpStatus.COMPLITE;
                                 }
+                                else if (s == AztStatus.NOZZLE_DOWN || s == AztStatus.NOZZLE_UP)
+                                {
+                                    // The authorization is gone, for example after a stop.
+                                    _stopRequest = false;
+                                    _status.Status = PumpStatus.IDLE;
+                                }
                                 break;
 
                             case PumpStatus.ISSUE:
@@ -239,6 +244,8 @@ namespace Telrovik.Models
             if (_thread == null)
             {
                 _locker = new object();
+                // Set before the thread starts, so a StopPoll right after this call is not lost.
+                isRunning = true;
                 _thread = new Thread(Process);
                 _thread.IsBackground = true;
                 _thread.Start();

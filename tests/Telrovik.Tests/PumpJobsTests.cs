@@ -57,6 +57,13 @@ namespace Telrovik.Tests
 
             pump.StopOrReset();
             await Until(() => pump.GetStatus().Status == PumpStatus.IDLE && pump.GetStatus().Total == 6000);
+
+            // A fill that does not start is cancelled while authorised.
+            device.Refuses = 'V';
+            pump.SetupOrContinue(10);
+            await Until(() => pump.GetStatus().Status == PumpStatus.SANCTION);
+            pump.StopOrReset();
+            await Until(() => pump.GetStatus().Status == PumpStatus.IDLE);
             pump.StopPoll();
             await Task.Delay(1200);
         }
