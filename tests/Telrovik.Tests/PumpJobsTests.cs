@@ -125,28 +125,32 @@ namespace Telrovik.Tests
         }
 
         [Theory]
-        [InlineData(PROT_TYPE.PROT_AZT)]
-        [InlineData(PROT_TYPE.SANKI_PROT)]
-        public async Task Downloader_WritesAndVerifiesEveryBlock(PROT_TYPE protocol)
+        [InlineData(PROT_TYPE.PROT_AZT, 0x20000)]
+        [InlineData(PROT_TYPE.SANKI_PROT, 3 * 512 + 100)]
+        public async Task Downloader_WritesAndVerifiesEveryBlock(PROT_TYPE protocol, int size)
         {
-            var file = new byte[3 * 512];
+            var file = new byte[size];
             new Random(protocol.GetHashCode()).NextBytes(file);
 
             var downloader = await Download(protocol, "123456", file);
 
             Assert.Equal(DOWNLOADER_STATE.SUCCESS, downloader.GetStatus());
             Assert.Equal(100, downloader.GetProcess());
-            Assert.Equal(file, device.Firmware);
+            // The last block is filled up to 512 bytes.
+            Assert.Equal(file.Concat(new byte[(512 - size % 512) % 512]), device.Firmware);
         }
 
         [Fact]
-        public async Task Downloader_EndsInErrorWhenThePasswordIsRefused()
+        public async Task Downloader_EndsInErrorWhenThePasswordOrTheStartIsRefused()
         {
             var downloader = await Download(PROT_TYPE.PROT_AZT, "654321", new byte[512]);
 
             Assert.Equal(DOWNLOADER_STATE.ERROR, downloader.GetStatus());
             Assert.False(string.IsNullOrEmpty(downloader.GetError()));
             Assert.Empty(device.Firmware);
+
+            device.Refuses = (char)0x03;
+            Assert.Equal(DOWNLOADER_STATE.ERROR, (await Download(PROT_TYPE.PROT_AZT, "123456", new byte[512])).GetStatus());
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Telrovik.Models.Downloader
 
         readonly PROT_TYPE ProtType;
 
-        readonly byte[] fBuffer = new byte[0x1FFFF];
+        readonly byte[] fBuffer = new byte[0x20000];
         readonly byte[] password;
         byte HVers = 0;
 
@@ -41,7 +41,7 @@ namespace Telrovik.Models.Downloader
             ProtType = _ProtType;
             Locker = new object();
             password = pass;
-            FileStream f_read = new FileStream(Path, FileMode.Open);
+            using FileStream f_read = new FileStream(Path, FileMode.Open);
             f_read.Read(fBuffer, 0, (int)f_read.Length);
             fSize = (int)f_read.Length;
             f_read.Close();
@@ -94,7 +94,7 @@ namespace Telrovik.Models.Downloader
             byte[] txB = new byte[1000];
             byte[] rxB = new byte[1000];
 
-            int count = fSize / 512;
+            int count = (fSize + 511) / 512;
             int ind = 0;
             string resS;
             int e;
@@ -208,7 +208,7 @@ namespace Telrovik.Models.Downloader
             if (!string.IsNullOrEmpty(Error)) return;
 
             Error = null;
-            count = fSize / 512;
+            count = (fSize + 511) / 512;
             State = DOWNLOADER_STATE.VERIFY;
             ind = 0;
             while (ind < count)
@@ -270,6 +270,14 @@ namespace Telrovik.Models.Downloader
                 lock (Locker)
                 {
                     State = DOWNLOADER_STATE.SUCCESS;
+                }
+            }
+            else
+            {
+                lock (Locker)
+                {
+                    Error = resS;
+                    State = DOWNLOADER_STATE.ERROR;
                 }
             }
 
