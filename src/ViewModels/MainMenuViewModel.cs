@@ -896,26 +896,27 @@ namespace Telrovik.ViewModels
         private void UpdateDownloadInfo(object sender, EventArgs e)
         {
             // The downloader is polled on the timer tick. When it reaches ERROR or SUCCESS it is
-            // set to null, so the message box for that result is shown only once and the buttons
-            // are enabled again. While the download is in the WRITE or VERIFY state, only progress
-            // is shown.
+            // set to null before the message box, so the ticks that run while the box is open do
+            // not show it again, and the buttons are enabled again. While the download is in the
+            // WRITE or VERIFY state, only progress is shown.
             switch (_downloader?.GetStatus())
             {
                 case DOWNLOADER_STATE.ERROR:
                     DownloadingStatus = null;
-                    Messagebox.Show("Обновление ПО", _downloader.GetError(),
-                        MessageBoxButton.OK, Messagebox.MessageType.Error);
+                    var error = _downloader.GetError();
                     _downloader = null;
+                    Messagebox.Show("Обновление ПО", error,
+                        MessageBoxButton.OK, Messagebox.MessageType.Error);
                     AllButtonEnable = true;
                     DownloadingProgressVisibility = Visibility.Hidden;
                     break;
                 case DOWNLOADER_STATE.SUCCESS:
                     DownloadingStatus = null;
                     DownloadingProgress = 100;
+                    _downloader = null;
                     Messagebox.Show("Обновление ПО", "Обновление успешно завершено",
                         MessageBoxButton.OK, Messagebox.MessageType.Information);
                     DownloadingProgressVisibility = Visibility.Hidden;
-                    _downloader = null;
                     AllButtonEnable = true;
                     break;
                 case DOWNLOADER_STATE.WRITE:

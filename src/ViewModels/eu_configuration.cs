@@ -29,6 +29,7 @@ namespace Telrovik.ViewModels
                 // Every property listed here is computed from the mode, so all of them are raised
                 // together.
                 RaisePropertyChanged("Mode");
+                RaisePropertyChanged("Enable");
                 RaisePropertyChanged("AddressSideA");
                 RaisePropertyChanged("AddressSideB");
                 RaisePropertyChanged("AddressSideAEnable");

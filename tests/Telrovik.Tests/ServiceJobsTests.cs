@@ -122,6 +122,13 @@ namespace Telrovik.Tests
 
             device.Parameters[0] = 1428;
             Assert.Contains("не ниже 29", (await model.ReadConfigration(device.PortName)).error);
+
+            // A module's row in the window tells its view when the module is turned Off.
+            var row = new EuConfigurationItemVM { Mode = new EuModeItemVM { EuMode = read.conf.EuModes[0] } };
+            var raised = new List<string>();
+            row.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+            row.Mode = new EuModeItemVM { EuMode = EuMode.Off };
+            Assert.Contains("Enable", raised);
         }
 
         [Fact]
