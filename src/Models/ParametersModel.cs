@@ -135,11 +135,11 @@ namespace Telrovik.Models
                     var result = await new PumpService(port).WriteParameter(address, p.DeviceParameterNumber, p.Value.Get(), password);
                     if (result)
                     {
-                        var responce = await new PumpService(port).GetParameters(address, p.DeviceParameterNumber);
-                        if (string.IsNullOrEmpty(responce.Error))
-                            list.FirstOrDefault(c => c.DeviceParameterNumber == responce.Params.First().Number)?.Value.Set(responce.Params.First().Value.Value);
+                        var response = await new PumpService(port).GetParameters(address, p.DeviceParameterNumber);
+                        if (string.IsNullOrEmpty(response.Error))
+                            list.FirstOrDefault(c => c.DeviceParameterNumber == response.Params.First().Number)?.Value.Set(response.Params.First().Value.Value);
                         else
-                            return (false, responce.Error);
+                            return (false, response.Error);
                     }
                     else
                         return (false, string.Format("Ошибка установки параметра №{0} значением {1}", p.DeviceParameterNumber, p.Value.Get()));
@@ -183,21 +183,21 @@ namespace Telrovik.Models
                 }
                 if (last.HasValue)
                 {
-                    var weigth = await service.GetParameters(address, pipe_index.HasValue ? (pipe_index == 0 ? 194 : 195) : 101);
+                    var weight = await service.GetParameters(address, pipe_index.HasValue ? (pipe_index == 0 ? 194 : 195) : 101);
                     var imp_for_litr = await service.GetParameters(address, pipe_index.HasValue ? (pipe_index == 0 ? 196 : 197) : 150);
-                    if (weigth.Params.FirstOrDefault().Valid && imp_for_litr.Params.FirstOrDefault().Valid)
+                    if (weight.Params.FirstOrDefault().Valid && imp_for_litr.Params.FirstOrDefault().Valid)
                     {
                         // The stored weight has three decimals under extended access and two
                         // otherwise; for example a raw 1234 becomes 1.234 or 12.34.
-                        var w = (float)weigth.Params.FirstOrDefault().Value.Value / (extended_access ? 1000 : 100);
+                        var w = (float)weight.Params.FirstOrDefault().Value.Value / (extended_access ? 1000 : 100);
                         var imp = imp_for_litr.Params.FirstOrDefault().Value.Value;
 
                         // The last dose is multiplied by 10 to reach the unit of volume; for
                         // example volume 1000, last 100 and w 1.0 give 1.0.
-                        var expected_weigth = (volume / (last.Value*10.0)) * w;
+                        var expected_weight = (volume / (last.Value*10.0)) * w;
                         // The ratio compares that weight with 1000/imp; with imp 1000 that is 1.0,
                         // so the ratio is 1.0 and is written as 10000.
-                        var expected_ratio = expected_weigth / (1000.0 / imp);
+                        var expected_ratio = expected_weight / (1000.0 / imp);
                         // Only ratios from 0.9 to 1.1 inclusive are written; anything else is
                         // rejected before the device is touched.
                         if (expected_ratio >= 0.9 && expected_ratio <= 1.1) 
@@ -265,11 +265,11 @@ namespace Telrovik.Models
                 if (string.IsNullOrEmpty(port))
                     throw new Exception(ComPortNotSelected);
 
-                var now_ = DateTime.Now;
+                var now = DateTime.Now;
                 // This is the reverse of GetDateTime's encoding; seconds are dropped, and a refused
                 // write is reported as WriteParameters reports it.
-                var date = (now_.Year - 2000) * 10000 + now_.Month * 100 + now_.Day;
-                var time = now_.Hour * 100 + now_.Minute;
+                var date = (now.Year - 2000) * 10000 + now.Month * 100 + now.Day;
+                var time = now.Hour * 100 + now.Minute;
 
                 if (!await new PumpService(port).WriteParameter(address, 98, date, password))
                     return (false, string.Format("Ошибка установки параметра №{0} значением {1}", 98, date));
@@ -470,7 +470,7 @@ namespace Telrovik.Models
             }
         }
 
-        public (bool success, string error) ValidateConfigration(DeviceConfiguration configuration, string password)
+        public (bool success, string error) ValidateConfiguration(DeviceConfiguration configuration, string password)
         {
             if (!CheckPassword(password))
                 return (false, "Пароль должен состоять из 6 цифр");
@@ -519,7 +519,7 @@ namespace Telrovik.Models
             return (true, null);
         }
 
-        public async Task<(bool success, string error, DeviceConfiguration conf)> ReadConfigration(string port)
+        public async Task<(bool success, string error, DeviceConfiguration conf)> ReadConfiguration(string port)
         {
             try
             {

@@ -55,9 +55,9 @@ namespace Telrovik.Models
                     // retried every 500 ms.
                     if (!_isConfigured)
                     {
-                        var size = proxy.PeadParamRequest(Address, 35);
-                        var sizeCalc = proxy.PeadParamRequest(Address, 34);
-                        var tail = proxy.PeadParamRequest(Address, 36);
+                        var size = proxy.ReadParamRequest(Address, 35);
+                        var sizeCalc = proxy.ReadParamRequest(Address, 34);
+                        var tail = proxy.ReadParamRequest(Address, 36);
                         if (size != null && sizeCalc != null && tail != null)
                         {
                             proxy.SetValuesSize(size.Value, sizeCalc.Value, tail.Value);

@@ -80,7 +80,7 @@ namespace Telrovik.Models
                         result.Params.Add(new ParameterValue
                         {
                             Number = num,
-                            Value = proxy.PeadParamRequest(address, num)
+                            Value = proxy.ReadParamRequest(address, num)
                         });
                     }
                     catch (Exception ex)
@@ -155,9 +155,9 @@ namespace Telrovik.Models
             return await Task.Run(() =>
             {
 
-                var size = aztasync.PeadParamRequest(address, 35);
-                var sizeCalc = aztasync.PeadParamRequest(address, 34);
-                var tail = aztasync.PeadParamRequest(address, 36);
+                var size = aztasync.ReadParamRequest(address, 35);
+                var sizeCalc = aztasync.ReadParamRequest(address, 34);
+                var tail = aztasync.ReadParamRequest(address, 36);
 
                 if (size != null && sizeCalc != null && tail != null)
                 {

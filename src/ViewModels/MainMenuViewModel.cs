@@ -409,7 +409,7 @@ namespace Telrovik.ViewModels
             GetConfiguration = new DelegateCommand(async () =>
             {
                 AllButtonEnable = false;
-                var result = await ParameterModel.ReadConfigration(SelectedPort);
+                var result = await ParameterModel.ReadConfiguration(SelectedPort);
                 if (result.success)
                 {
                     for (int i = 0; i < 6; ++i)
@@ -440,7 +440,7 @@ namespace Telrovik.ViewModels
                     conf.AddressA[i] = EuConfig.Settings[i].AddressSideA.GetValueOrDefault();
                     conf.AddressB[i] = EuConfig.Settings[i].AddressSideB.GetValueOrDefault();
                 }
-                var validation=ParameterModel.ValidateConfigration(conf, Password);
+                var validation=ParameterModel.ValidateConfiguration(conf, Password);
                 if(validation.success)
                 {
                     var result = await ParameterModel.WriteConfiguration(SelectedPort, conf,Password);
@@ -822,9 +822,9 @@ namespace Telrovik.ViewModels
             // rather than replaced. This keeps the bound ObservableCollection instance and the
             // selection in the view. For example, if the old list is {COM1, COM3} and the system
             // now reports {COM1, COM4}, COM4 is added and COM3 is removed.
-            List<string> GetPorts = SerialPort.GetPortNames().ToList();
-            List<string> DiffListOld = list.Except(GetPorts).ToList();
-            List<string> DiffListNew = GetPorts.Except(list).ToList();
+            List<string> CurrentPorts = SerialPort.GetPortNames().ToList();
+            List<string> DiffListOld = list.Except(CurrentPorts).ToList();
+            List<string> DiffListNew = CurrentPorts.Except(list).ToList();
             DiffListNew.ForEach(a => list.Add(a));
             DiffListOld.ForEach(a => list.Remove(a));
         }

@@ -19,20 +19,20 @@ namespace Telrovik.Tests
         }
 
         [Fact]
-        public void ValidateConfigration_AcceptsAValidOneAndNamesEachFault()
+        public void ValidateConfiguration_AcceptsAValidOneAndNamesEachFault()
         {
             var model = Model();
-            Assert.True(model.ValidateConfigration(Configuration((EuMode.Separated, 1, 0), (EuMode.CombineB, 0, 2)), "123456").success);
+            Assert.True(model.ValidateConfiguration(Configuration((EuMode.Separated, 1, 0), (EuMode.CombineB, 0, 2)), "123456").success);
             Assert.Equal("Адреса должны быть уникальными",
-                model.ValidateConfigration(Configuration((EuMode.Separated, 1, 2), (EuMode.CombineA, 2, 0)), "123456").error);
+                model.ValidateConfiguration(Configuration((EuMode.Separated, 1, 2), (EuMode.CombineA, 2, 0)), "123456").error);
             Assert.Equal("Неспользуемые модули МР должны быть в конце",
-                model.ValidateConfigration(Configuration((EuMode.Separated, 1, 2), (EuMode.Off, 0, 0), (EuMode.CombineA, 3, 0)), "123456").error);
+                model.ValidateConfiguration(Configuration((EuMode.Separated, 1, 2), (EuMode.Off, 0, 0), (EuMode.CombineA, 3, 0)), "123456").error);
             Assert.Equal("Необходимо задать адрес стороны А для МЦ.",
-                model.ValidateConfigration(Configuration((EuMode.CombineA, 0, 1)), "123456").error);
+                model.ValidateConfiguration(Configuration((EuMode.CombineA, 0, 1)), "123456").error);
             Assert.Equal("Необходимо задать адрес стороны B для МР №1.",
-                model.ValidateConfigration(Configuration((EuMode.Separated, 1, 0), (EuMode.Separated, 2, 0)), "123456").error);
+                model.ValidateConfiguration(Configuration((EuMode.Separated, 1, 0), (EuMode.Separated, 2, 0)), "123456").error);
             Assert.Equal("Пароль должен состоять из 6 цифр",
-                model.ValidateConfigration(Configuration((EuMode.Separated, 1, 0)), "12a456").error);
+                model.ValidateConfiguration(Configuration((EuMode.Separated, 1, 0)), "12a456").error);
         }
 
         [Fact]

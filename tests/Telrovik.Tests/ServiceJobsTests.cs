@@ -105,7 +105,7 @@ namespace Telrovik.Tests
         public async Task Configuration_ReadsAndWritesTheModulesByTheControllerID()
         {
             device.Addresses[6] = 2;
-            var read = await model.ReadConfigration(device.PortName);
+            var read = await model.ReadConfiguration(device.PortName);
             Assert.True(read.success, read.error);
             Assert.Equal(new[] { 1, 0, 0, 0, 0, 0 }, read.conf.AddressA);
             Assert.Equal(new[] { 2, 0, 0, 0, 0, 0 }, read.conf.AddressB);
@@ -121,7 +121,7 @@ namespace Telrovik.Tests
             Assert.Equal(123456, device.Parameters[999]);
 
             device.Parameters[0] = 1428;
-            Assert.Contains("не ниже 29", (await model.ReadConfigration(device.PortName)).error);
+            Assert.Contains("не ниже 29", (await model.ReadConfiguration(device.PortName)).error);
 
             // A module's row in the window tells its view when the module is turned Off.
             var row = new EuConfigurationItemVM { Mode = new EuModeItemVM { EuMode = read.conf.EuModes[0] } };

@@ -97,8 +97,8 @@ namespace Telrovik.Models.Downloader
 
             int l_wr = 0;
             sbuf[l_wr++] = 0x7F;
-            int l_tmp = azt_adr / 15;
-            sbuf[l_wr++] = (byte)((l_tmp == 0) ? 2 : l_tmp + 6);
+            int baddr = azt_adr / 15;
+            sbuf[l_wr++] = (byte)((baddr == 0) ? 2 : baddr + 6);
             azt_adr = azt_adr % 15;
             sbuf[l_wr++] = (byte)(0x20 | azt_adr);
             sbuf[l_wr++] = (byte)(~(0x20 | azt_adr));

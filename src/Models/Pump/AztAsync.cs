@@ -344,7 +344,7 @@ namespace Telrovik.Models.Pump
         //Пытается прочесть параметр ТРК с номером paramNumber
         //в случае успеха возвращает значение параметра в виде целого
         //в случае неуспеха бросает исключение...
-        public int? PeadParamRequest(int address, int paramNumber)
+        public int? ReadParamRequest(int address, int paramNumber)
         {
             var buf = new byte[10];
             buf[0] = (byte)'Z';//read parameter command
