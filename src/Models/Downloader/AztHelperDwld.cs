@@ -54,9 +54,7 @@ namespace Telrovik.Models.Downloader
                         co |= 0x40;
                         if (response[d] == co)
                         {
-                            byte dg = d;
-                            d = (byte)(dg - 1);
-                            r_length = dg;
+                            r_length = d;
                         }
                         else
                         {
@@ -85,9 +83,7 @@ namespace Telrovik.Models.Downloader
                 return "Нет ответа от устройства";
             }
 
-            {
-                sp.Close();
-            }
+            sp.Close();
             return null;
         }
 

@@ -37,8 +37,7 @@ namespace Telrovik.Models.Parameters
             {
                 TypeNameHandling = TypeNameHandling.Auto
             };
-            var parameters = JsonConvert.DeserializeObject<Parameter[]>(json, settings);
-            return parameters;
+            return JsonConvert.DeserializeObject<Parameter[]>(json, settings);
         }
 
         private static void CheckValueTypeNames(string json)

@@ -335,8 +335,7 @@ namespace Telrovik.Models.Pump
                 // itself: 17 counted bytes give 8 digits.
                 len /= 2; //response has forn of <total> + <inverted total>, let's find out how many bytes do we have in reply(not inverted) and ignore inversed version
                 // Scaled by 10, so 8 digits 12345678 become 123456780.
-                var total = AztHelper.AztParse(rbuf, 0, len) * 10; // Умножаем на 10 для получения 9-значного значения
-                return total;
+                return AztHelper.AztParse(rbuf, 0, len) * 10; // Умножаем на 10 для получения 9-значного значения
             }
             throw new Exception("Нет ответа от запрашиваемого устройства");
         }
@@ -357,9 +356,7 @@ namespace Telrovik.Models.Pump
                 //response without sign
                 if (len > 1)
                 {
-                    var value = (int)AztHelper.AztParse(rbuf, 0, 10);
-
-                    return value;
+                    return (int)AztHelper.AztParse(rbuf, 0, 10);
                 }
 
                 //have got NACK - invalid parameter number
@@ -491,9 +488,7 @@ namespace Telrovik.Models.Pump
                 // ID.
                 if (rl != 1)
                 {
-                    var value = (int)AztHelper.AztParse(rbuf, 0, 4);
-
-                    return value;
+                    return (int)AztHelper.AztParse(rbuf, 0, 4);
                 }
 
                 //have got NACK - invalid parameter number
@@ -628,9 +623,7 @@ namespace Telrovik.Models.Pump
                 // 6 reply digits are returned as is.
                 if (len == 1)
                     return null;
-                var addr = (int)AztHelper.AztParse(rbuf, 0, 6);
-
-                return addr;
+                return (int)AztHelper.AztParse(rbuf, 0, 6);
             }
             else throw new Exception("Нет ответа от запрашиваемого устрйоства");
         }
