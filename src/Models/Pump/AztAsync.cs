@@ -129,7 +129,7 @@ namespace Telrovik.Models.Pump
         {
             // Request is the '^' code plus a three-digit event index, 4 data bytes in total.
             var buf = new byte[10];
-            buf[0] = (byte)'^';		// event journal command
+            buf[0] = (byte)AztCommands.GET_LOG_ITEM;		// event journal command
             AztHelper.Int2Ascii(buf, 1, index, 3);
 
             var len = MakeAztPacket(address, buf, 4);
@@ -260,7 +260,7 @@ namespace Telrovik.Models.Pump
         {
             var buf = new byte[10];
             // Status request is the single byte '1'.
-            buf[0] = (byte)'1';		//status request command
+            buf[0] = (byte)AztCommands.STATUS_REQUEST;		//status request command
 
             var len = MakeAztPacket(address, buf, 1);
             if (SendReceive(len, out len))
@@ -296,7 +296,7 @@ namespace Telrovik.Models.Pump
         public AztTransactionInfo FullTransactionReq(int address)
         {
             var buf = new byte[10];
-            buf[0] = (byte)'5'; //full transaction request
+            buf[0] = (byte)AztCommands.FULL_TRANS_REQ; //full transaction request
 
             var len = MakeAztPacket(address, buf, 1);
             // A one-byte reply is a bare control code, not transaction data.
@@ -322,7 +322,7 @@ namespace Telrovik.Models.Pump
         public double TotalRequest(int address)
         {
             var buf = new byte[10];
-            buf[0] = (byte)'6';		//query totalizer command
+            buf[0] = (byte)AztCommands.TOTAL_REQ;		//query totalizer command
 
             var len = MakeAztPacket(address, buf, 1);
             // A one-byte reply is a bare control code, not a total.
@@ -346,7 +346,7 @@ namespace Telrovik.Models.Pump
         public int? ReadParamRequest(int address, int paramNumber)
         {
             var buf = new byte[10];
-            buf[0] = (byte)'Z';//read parameter command
+            buf[0] = (byte)AztCommands.READ_PARAM_EXT;//read parameter command
             // Parameter numbers are sent as three digits, so only 0..999 are valid.
             AztHelper.Int2Ascii(buf, 1, paramNumber, 3);
 
@@ -370,7 +370,7 @@ namespace Telrovik.Models.Pump
         public string GetChipUID(int address)
         {
             var buf = new byte[10];
-            buf[0] = (byte)'Z';//read parameter command
+            buf[0] = (byte)AztCommands.READ_PARAM_EXT;//read parameter command
             // Parameter 998 is read as the chip identifier.
             AztHelper.Int2Ascii(buf, 1, 998, 3);
 
@@ -404,7 +404,7 @@ namespace Telrovik.Models.Pump
         public bool WriteParamRequest(int address, int paramNumber, int paramValue, byte[] password)
         {
             var buf = new byte[50];
-            buf[0] = (byte)'[';//write parameter command
+            buf[0] = (byte)AztCommands.WRITE_PARAM_EXT;//write parameter command
             // The password must hold at least 6 bytes; it fills bytes 1..6 of the request,
             // followed by a 3-digit number and a 10-digit value, 20 bytes in all.
             Array.Copy(password, 0, buf, 1, 6);
@@ -425,7 +425,7 @@ namespace Telrovik.Models.Pump
         {
             // 'J' plus 8 digits is exactly 9 bytes, so totals above 99999999 do not fit the field.
             var buf = new byte[9];
-            buf[0] = (byte)'J';//write total command
+            buf[0] = (byte)AztCommands.WRITE_TOTAL;//write total command
             AztHelper.Int2Ascii(buf, 1, totalValue, 8);
 
             var len = MakeAztPacket(address, buf, 9);
@@ -579,7 +579,7 @@ namespace Telrovik.Models.Pump
             sbuf[i++] = 0x7F; //маркер начала пакета
             sbuf[i++] = 0x2; //широковещательный адрес
             //байт кода команды
-            byte cmdcode = (byte)']';
+            byte cmdcode = (byte)AztCommands.WRITE_DEVICE_ADDR;
             sbuf[i++] = cmdcode;
             sbuf[i++] = (byte)~cmdcode;
             check ^= cmdcode;
@@ -614,7 +614,7 @@ namespace Telrovik.Models.Pump
         public int? ReadDose(int address)
         {
             byte[] buf = new byte[10];
-            buf[0] = (byte)'X'; //команда Х
+            buf[0] = (byte)AztCommands.READ_DOSE; //команда Х
 
             var len = MakeAztPacket(address, buf, 1);
             if (SendReceive(len, out len))
@@ -631,7 +631,7 @@ namespace Telrovik.Models.Pump
         public bool SetPrice(int address, int price)
         {
             byte[] buf = new byte[10];
-            buf[0] = (byte)'Q'; //команда Q
+            buf[0] = (byte)AztCommands.SET_PRICE; //команда Q
             // The price is sent as 4 digits; larger values give non-digit bytes from Int2Ascii.
             AztHelper.Int2Ascii(buf, 1, price, 4); //price
 
@@ -647,7 +647,7 @@ namespace Telrovik.Models.Pump
         public bool SetMoney(int address, int money)
         {
             byte[] buf = new byte[10];
-            buf[0] = (byte)'S'; //команда S
+            buf[0] = (byte)AztCommands.SET_MONEY; //команда S
             // The money preset is sent as 6 digits.
             AztHelper.Int2Ascii(buf, 1, money, 6); //money
 
@@ -663,7 +663,7 @@ namespace Telrovik.Models.Pump
         public bool SetVolume(int address, int volume)
         {
             byte[] buf = new byte[10];
-            buf[0] = (byte)'T'; //команда T
+            buf[0] = (byte)AztCommands.SET_VOLUME; //команда T
             // The volume is divided by 10 before sending, the inverse of the x10 in
             // FullTransactionReq: 12340 is sent as 01234.
             AztHelper.Int2Ascii(buf, 1, volume / 10, 5); //volume
